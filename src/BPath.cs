@@ -1,7 +1,7 @@
 /*
  * Resolves the folders the booster works in. One is a per-user data root for the log and temporary
  * work; the others sit inside the selected MTA installation's deathmatch resources folder. Every
- * folder getter creates its directory on each call and returns it with a trailing backslash, so
+ * folder getter creates its directory on each call and returns it with a trailing separator, so
  * callers append file names directly. The MTA-based paths throw when MtaPath does not point at a
  * folder holding Multi Theft Auto.exe.
  */
@@ -19,11 +19,11 @@ namespace MibeLix
         {
             string overridden = Environment.GetEnvironmentVariable("MIBELIX_DATA_DIR");
             if (!string.IsNullOrWhiteSpace(overridden))
-                return Path.GetFullPath(overridden).TrimEnd('\\') + "\\";
+                return Path.GetFullPath(overridden).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "FENLEFENBoster") + "\\";
+                "FENLEFENBoster") + Path.DirectorySeparatorChar;
         }
 
         // read by all threads - a plain string, assignment is atomic
@@ -59,7 +59,7 @@ namespace MibeLix
 
         public static string GetFENLEFEN(string folder)
         {
-            string path = ResourcesDir + folder;
+            string path = (ResourcesDir + folder).Replace('\\', Path.DirectorySeparatorChar);
             Directory.CreateDirectory(path);
             return path;
         }
@@ -73,7 +73,7 @@ namespace MibeLix
 
         public static string GetTemp(string folder)
         {
-            string path = TempRoot + folder;
+            string path = (TempRoot + folder).Replace('\\', Path.DirectorySeparatorChar);
             Directory.CreateDirectory(path);
             return path;
         }

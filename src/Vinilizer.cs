@@ -489,11 +489,11 @@ namespace MibeLix
             // destination centered on the origin.
             g.TranslateTransform(x + w / 2f, y + h / 2f);
             g.RotateTransform(angle);
-            // A negative height with its top at +h/2 draws the image upside down into the same
-            // area.
-            Rectangle dest = mirrored
-                ? new Rectangle((int)(-w / 2f), (int)(h / 2f), (int)w, -(int)h)
-                : new Rectangle((int)(-w / 2f), (int)(-h / 2f), (int)w, (int)h);
+            // Flipping the vertical axis draws the image upside down into the same area; a
+            // negative destination height would do the same in GDI+, but libgdiplus draws nothing.
+            if (mirrored)
+                g.ScaleTransform(1f, -1f);
+            Rectangle dest = new Rectangle((int)(-w / 2f), (int)(-h / 2f), (int)w, (int)h);
             // The source rectangle is the whole image, ow x oh in its own pixels, and imageAttr
             // applies tint and opacity.
             g.DrawImage(source, dest, 0, 0, ow, oh, GraphicsUnit.Pixel, imageAttr);
