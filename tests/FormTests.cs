@@ -18,7 +18,7 @@ namespace MibeLix.Tests
     {
         private const string InstallKey = @"SOFTWARE\Multi Theft Auto: San Andreas All\9.9";
 
-        private static int Starts => Log.FilePath == null || !File.Exists(Log.FilePath) ? 0
+        private static int Starts => !File.Exists(Log.FilePath) ? 0
             : File.ReadAllLines(Log.FilePath).Count(l => l.Contains(") starting"));
 
         private static void SaveFolder(string path, bool manual)

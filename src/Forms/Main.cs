@@ -151,14 +151,14 @@ namespace MibeLix.Forms
 		private void timerStatus_Tick(object sender, EventArgs e)
 		{
 			RefreshStatus();
-			bool outdated = Activity.IsOutdated;
+			bool turnedOutdated = Activity.IsOutdated && !wasOutdated;
+			// Recorded before the modal box, whose loop keeps the timer ticking.
+			wasOutdated = Activity.IsOutdated;
 			// The status dialog shows its own message while it waits.
-			if (outdated && !wasOutdated && !Program.StatusForm.Visible)
+			if (turnedOutdated && !Program.StatusForm.Visible)
 			{
-				wasOutdated = true;
 				ShowOutdatedMessage(this);
 			}
-			wasOutdated = outdated;
 		}
 
 		private void RefreshStatus()
@@ -188,8 +188,9 @@ namespace MibeLix.Forms
 		{
 			if (comboQuality.SelectedIndex >= 0)
 			{
-				Settings.Quality = Qualities[comboQuality.SelectedIndex];
-				Vinilizer.RequestQuality(Settings.Quality);
+				VinilizerQuality quality = Qualities[comboQuality.SelectedIndex];
+				Settings.Quality = quality;
+				Vinilizer.RequestQuality(quality);
 			}
 		}
 
@@ -205,7 +206,6 @@ namespace MibeLix.Forms
 			if (Program.InitialForm.ShowDialog(this) == DialogResult.OK)
 			{
 				Program.SaveMtaPath(BPath.MtaPath, Program.InitialForm.PathPickedManually);
-				RefreshStatus();
 				Program.StatusForm.WaitForConnection(this);
 			}
 		}
