@@ -272,8 +272,10 @@ namespace MibeLix
 
         public static void OpenUrl(string url)
         {
-            // UseShellExecute hands the URL to the default handler.
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            // UseShellExecute hands the URL to the default handler on Windows; Mono's finds
+            // xdg-open but does not run it, so on Unix the URL goes to xdg-open itself.
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+            try { Process.Start(unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true }); }
             catch (Exception ex) { Log.Warn("Could not open " + url + ": " + ex.Message); }
         }
 

@@ -33,11 +33,16 @@ namespace MibeLix.Tests
             return true;
         }
 
-        /// <summary>Closes the message box with this caption, once the program shows it.</summary>
-        private static bool CloseMessage(string caption)
+        /// <summary>
+        /// Closes the message box with this caption, once the program shows it, by the named
+        /// button if one is given.
+        /// </summary>
+        private static bool CloseMessage(string caption, string button = null)
         {
             Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Text == caption);
-            if (box != null)
+            if (box != null && button != null)
+                box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+            else if (box != null)
                 box.Close();
             return box != null;
         }
@@ -56,7 +61,8 @@ namespace MibeLix.Tests
             File.WriteAllBytes(BPath.GetTemp("vdtc\\") + "stale", new byte[10]);
             StartScript();
             RunUi(() => Program.Main(new[] { "-autorun" }),
-                () => Activity.IsConnected && Commander.Ready && !Program.MainForm.Visible,
+                () => Activity.IsConnected && Commander.Ready && !Program.MainForm.Visible
+                    && Field<NotifyIcon>(Program.MainForm, "notifyIcon").Visible,
                 Exit);
             Assert.Equal(Program.VersionCount, Settings.StoredVersion);
             Assert.Equal(0, CacheCount);
@@ -99,6 +105,11 @@ namespace MibeLix.Tests
         [Fact]
         public void Outdated_server_is_told_by_the_message_that_offers_the_update()
         {
+            // A recording xdg-open first on PATH.
+            string bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName, opened = Path.Combine(Root, "opened");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$@\" > '" + opened + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + bin + "/xdg-open").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
             StartScript(required: 4);
             Activity.Start();
             RunUi(() =>
@@ -106,8 +117,10 @@ namespace MibeLix.Tests
                 Program.StatusForm = new Status();
                 Application.Run(Program.MainForm = new Main());
             },
-                () => CloseMessage("NFS:SA Booster is outdated"),
+                () => CloseMessage("NFS:SA Booster is outdated", "Yes"),
+                () => File.Exists(opened),
                 Exit);
+            Assert.Equal(Program.UpdateUrl + Program.VersionCount, File.ReadAllText(opened).Trim());
             Assert.Equal(4, Activity.RequiredVersion);
             Assert.False(Activity.IsConnected);
         }
@@ -141,6 +154,7 @@ namespace MibeLix.Tests
                 () => { Field<Button>(Program.InitialForm, "buttonCancel").PerformClick(); return true; });
             Assert.False(Settings.Initialized);
             Assert.Equal(generation, Activity.Generation);
+            Assert.False(Field<NotifyIcon>(Program.MainForm, "notifyIcon").Visible);
         }
 
         [Fact]

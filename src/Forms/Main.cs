@@ -1,12 +1,12 @@
 /*
- * The main window and the tray icon. The icon stays for the whole run, with a menu to open the
- * window and to exit; closing the window only hides it. Started by autorun, the window hides as
- * soon as it shows. A timer refreshes the connection state, the worker's message, the served
- * command count and the game folder once a second, and shows the outdated message once when
- * Activity turns outdated. The quality choice is saved and requested from Vinilizer; the autorun
- * box writes the Run value; changing the folder shows the first-run dialog again, saves the folder
- * and waits for the script to connect. Exit ends Application.Run, so Program shuts the background
- * work down.
+ * The main window and the tray icon. The icon shows once the window loads and stays from then on,
+ * with a menu to open the window and to exit; closing the window only hides it. Started by autorun,
+ * the window hides as soon as it shows. A timer refreshes the connection state, the worker's
+ * message, the served command count and the game folder once a second, and shows the outdated
+ * message once when Activity turns outdated. The quality choice is saved and requested from
+ * Vinilizer; the autorun box writes the Run value; changing the folder shows the first-run dialog
+ * again, saves the folder and waits for the script to connect. Exit ends Application.Run, so
+ * Program shuts the background work down.
  */
 using System;
 using System.ComponentModel;
@@ -93,6 +93,8 @@ namespace MibeLix.Forms
 
 		private void Main_Load(object sender, EventArgs e)
 		{
+			// Shown only now, so that a Cancel in the first-run dialog never puts it up.
+			notifyIcon.Visible = true;
 			comboQuality.SelectedIndex = Array.IndexOf(Qualities, Settings.Quality);
 			checkAutorun.Checked = Program.IsAutorunEnabled();
 			Program.RefreshAutorunPath();
@@ -248,12 +250,11 @@ namespace MibeLix.Forms
 			notifyIcon.ContextMenuStrip = menuTray;
 			notifyIcon.Icon = System.Drawing.SystemIcons.Application;
 			notifyIcon.Text = "NFS:SA Booster";
-			notifyIcon.Visible = true;
 			notifyIcon.DoubleClick += new System.EventHandler(OpenWindow);
 			labelStatus.Font = new System.Drawing.Font("Microsoft Sans Serif", 10f, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 238);
 			labelStatus.Location = new System.Drawing.Point(12, 9);
 			labelStatus.Name = "labelStatus";
-			labelStatus.Size = new System.Drawing.Size(416, 40);
+			labelStatus.Size = new System.Drawing.Size(416, 43);
 			labelStatus.TabIndex = 0;
 			labelMessage.Location = new System.Drawing.Point(12, 52);
 			labelMessage.Name = "labelMessage";
