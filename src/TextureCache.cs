@@ -97,10 +97,10 @@ namespace MibeLix
             {
                 byte[] compressed = Utility.Compress(data);
                 FileEx.WriteAllBytes(Dir + name, compressed, 3000);
-                // When the size is still unknown, Trim measures the folder before the running
-                // total is used.
+                // When the size is still unknown, Trim measures the folder, the new file included;
+                // else the running total adds the new file.
                 if (savedBytes < 0) Trim();
-                savedBytes += compressed.Length;
+                else savedBytes += compressed.Length;
                 // When the estimate passes the limit, Trim deletes files and resets the estimate
                 // to the measured size.
                 if (savedBytes > MaxBytes) Trim();

@@ -6,6 +6,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -110,6 +111,12 @@ namespace MibeLix.Tests
             File.WriteAllBytes(dir + "broken", new byte[] { 1, 2, 3 });
             Assert.Null(TextureCache.GetCached("broken"));
             Assert.False(File.Exists(dir + "broken"));
+
+            // At a start without a version change the size is unknown: the first write measures it.
+            FieldInfo saved = typeof(TextureCache).GetField("savedBytes", BindingFlags.NonPublic | BindingFlags.Static);
+            saved.SetValue(null, -1L);
+            TextureCache.Cache("d", texture);
+            Assert.Equal(new DirectoryInfo(dir).GetFiles().Sum(f => f.Length), (long)saved.GetValue(null));
         }
 
         [Fact]
