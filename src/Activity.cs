@@ -217,11 +217,11 @@ namespace MibeLix
                 }
                 RequiredVersion = required;
 
-                // 3 is this booster's own version, as the warning text shows. A required value of
-                // 4 marks it outdated, and the Run loop exits after this tick.
-                if (required > 3)
+                // A required value above this booster's own version marks it outdated, and the Run
+                // loop exits after this tick.
+                if (required > Program.VersionCount)
                 {
-                    Log.Warn("Server requires booster version " + required + ", this is " + 3 + ".");
+                    Log.Warn("Server requires booster version " + required + ", this is " + Program.VersionCount + ".");
                     IsOutdated = true;
                     Connecting = false;
                     return;

@@ -271,7 +271,7 @@ namespace MibeLix
 
             // Removes the previous marker before the work starts, so the script cannot mistake it
             // for the answer to this command.
-            FileEx.Delete(BPath.BoosterDir + "commandfinished", 3000);
+            FileEx.Delete(BPath.BoosterDir + "commandfinished");
 
             string command = lines[0].Trim();
             string result;

@@ -33,7 +33,7 @@ namespace MibeLix
             try
             {
                 foreach (string file in Directory.GetFiles(Dir))
-                    FileEx.Delete(file, 3000);
+                    FileEx.Delete(file);
                 // This is reached only when the folder listing succeeded; if it fails, the
                 // previous estimate is kept.
                 savedBytes = 0;
@@ -77,7 +77,7 @@ namespace MibeLix
             if (!File.Exists(path)) return null;
             try
             {
-                byte[] data = Utility.Decompress(FileEx.ReadAllBytes(path, 3000));
+                byte[] data = Utility.Decompress(FileEx.ReadAllBytes(path));
                 try { File.SetLastWriteTimeUtc(path, DateTime.UtcNow); } catch (Exception) { }
                 // Data of 128 bytes or less counts as a miss, though the file itself is kept.
                 return data.Length > 128 ? data : null;
@@ -96,7 +96,7 @@ namespace MibeLix
             try
             {
                 byte[] compressed = Utility.Compress(data);
-                FileEx.WriteAllBytes(Dir + name, compressed, 3000);
+                FileEx.WriteAllBytes(Dir + name, compressed);
                 // When the size is still unknown, Trim measures the folder, the new file included;
                 // else the running total adds the new file.
                 if (savedBytes < 0) Trim();

@@ -351,7 +351,7 @@ namespace MibeLix
             {
                 // An unreadable or undecodable file is reported as NotDownloaded and nothing is
                 // cached, so the next render tries the file again.
-                vinyl.layers = new Image[] { GetImageFromBytes(FileEx.ReadAllBytes(logoPath, 3000)) };
+                vinyl.layers = new Image[] { GetImageFromBytes(FileEx.ReadAllBytes(logoPath)) };
             }
             catch (Exception ex)
             {

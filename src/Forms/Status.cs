@@ -125,9 +125,9 @@ namespace MibeLix.Forms
 			get
 			{
 				CreateParams createParams = base.CreateParams;
-				// 512 is CP_NOCLOSE_BUTTON (Win32 CS_NOCLOSE), which disables the close button, so
-				// only Finish ends the dialog.
-				createParams.ClassStyle |= 512;
+				// CP_NOCLOSE_BUTTON (Win32 CS_NOCLOSE) disables the close button, so only Finish
+				// ends the dialog.
+				createParams.ClassStyle |= CP_NOCLOSE_BUTTON;
 				return createParams;
 			}
 		}
