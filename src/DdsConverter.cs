@@ -20,7 +20,7 @@ namespace MibeLix
         private const int TimeoutMs = 60000;
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
-        private static extern uint GetShortPathName(string longPath, System.Text.StringBuilder shortPath, uint bufferSize);
+        private static extern uint GetShortPathName(string longPath, StringBuilder shortPath, uint bufferSize);
 
         public static string ToolPath
         {

@@ -132,7 +132,7 @@ namespace MibeLix
                         Version v;
                         // Example: "MTA San Andreas 1.6" gives 1.6; "MTA San Andreas" leaves an
                         // empty string, which fails to parse and gives 0.0.
-                        if (!Version.TryParse(System.IO.Path.GetFileName(dir).Substring("MTA San Andreas".Length).Trim(), out v))
+                        if (!Version.TryParse(Path.GetFileName(dir).Substring("MTA San Andreas".Length).Trim(), out v))
                             v = new Version(0, 0);
                         Add(found, dir, v, false);
                     }

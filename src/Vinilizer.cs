@@ -45,7 +45,7 @@ namespace MibeLix
         }
 
         /// <summary>requested quality, applied by ApplyRequestedQuality</summary>
-        static volatile int _RequestedQuality = (int)VinilizerQuality.HIGH; // HIGH == current quality
+        static volatile VinilizerQuality _RequestedQuality = VinilizerQuality.HIGH; // HIGH == current quality
 
         /// <summary>
         /// Only records the wish and leaves the targets alone until ApplyRequestedQuality, so
@@ -54,7 +54,7 @@ namespace MibeLix
         /// </summary>
         public static void RequestQuality(VinilizerQuality quality)
         {
-            _RequestedQuality = (int)quality;
+            _RequestedQuality = quality;
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace MibeLix
         /// </summary>
         public static void ApplyRequestedQuality()
         {
-            VinilizerQuality requested = (VinilizerQuality)_RequestedQuality;
+            VinilizerQuality requested = _RequestedQuality;
             if (requested == _Quality)
                 return;
             SetQuality(requested);
@@ -93,7 +93,7 @@ namespace MibeLix
         /// </summary>
         static void SetQuality(VinilizerQuality quality)
         {
-            Log.Info("Vinyl quality set to " + quality.ToString());
+            Log.Info("Vinyl quality set to " + quality);
             _Quality = quality;
             VinilizerRT.Dispose();
             DecalizerRT.Dispose();
@@ -401,8 +401,7 @@ namespace MibeLix
 
             // rotate is the angle range at full deflection, added to the default rotation defrot.
             // Example: rotate 180, slider 270 (rot 0.5) and defrot 90 give 180 degrees.
-            float angle = layer.rotate * rot;
-            angle = layer.defrot + angle;
+            float angle = layer.defrot + layer.rotate * rot;
 
             Image source = layer.layers[0];
             Bitmap tinted = null;
@@ -508,7 +507,7 @@ namespace MibeLix
             first = 1;
             second = 1;
             double value;
-            if (spec == null || !double.TryParse(spec.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
+            if (spec == null || !double.TryParse(spec.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 return;
             // two digits: first and second side, each 0..2, not both 0
             if (value < 0 || value > 22 || value != Math.Floor(value))

@@ -237,8 +237,8 @@ namespace MibeLix
                     {
                         // Each row is addressed through its bitmap's Stride, the byte distance
                         // between row starts.
-                        System.Runtime.InteropServices.Marshal.Copy(System.IntPtr.Add(srcData.Scan0, y * srcData.Stride), row, 0, row.Length);
-                        System.Runtime.InteropServices.Marshal.Copy(row, 0, System.IntPtr.Add(dstData.Scan0, y * dstData.Stride), row.Length);
+                        System.Runtime.InteropServices.Marshal.Copy(IntPtr.Add(srcData.Scan0, y * srcData.Stride), row, 0, row.Length);
+                        System.Runtime.InteropServices.Marshal.Copy(row, 0, IntPtr.Add(dstData.Scan0, y * dstData.Stride), row.Length);
                     }
                 }
                 finally

@@ -10,8 +10,7 @@ namespace MibeLix
     enum VinilizerQuality
     {
         /// <summary>
-        /// Vinilizer stores these values as int in its quality request and casts them back, so each
-        /// level needs a distinct value.
+        /// Settings stores these values as int, so each level needs a distinct value.
         /// </summary>
         VERY_HIGH = 2,
         HIGH = 1,
