@@ -12,7 +12,7 @@ using System.IO;
 namespace MibeLix
 {
     /// <summary>
-    /// Booster settings, persisted as small text files inside BoosterTemp.
+    /// Booster settings, persisted as small text files in the data root.
     /// </summary>
     internal static class Settings
     {

@@ -140,17 +140,17 @@ namespace MibeLix
                 g.Clear(Color.Transparent); // nothing of the previous car may survive
                 for (int i = 0; i < Slots.Length; i++)
                 {
-                    string Dspn = Slots[i];
-                    if (Dspn == "0")
+                    string DecalName = Slots[i];
+                    if (DecalName == "0")
                         continue;
                     fRGB DecalColor = null;
                     // Example: "abc;120,9,9" tints decal abc with hue 120 at full saturation and
                     // value, which FromStringHSV turns into pure green.
-                    int ColorPos = Dspn.IndexOf(';');
+                    int ColorPos = DecalName.IndexOf(';');
                     if (ColorPos >= 0)
                     {
-                        string[] cp = Dspn.Substring(ColorPos + 1).Split(new char[] { ',' });
-                        Dspn = Dspn.Substring(0, ColorPos);
+                        string[] cp = DecalName.Substring(ColorPos + 1).Split(new char[] { ',' });
+                        DecalName = DecalName.Substring(0, ColorPos);
                         // A malformed color is only logged; DecalColor stays null, so the decal is
                         // still drawn, untinted.
                         try { DecalColor = fRGB.FromStringHSV(cp[0], cp[1], cp[2]); }
@@ -158,7 +158,7 @@ namespace MibeLix
                     }
                     // A missing decal makes the result Partial, but the remaining slots are still
                     // drawn.
-                    Image Decal = VinylContainer.GetDecal(Dspn);
+                    Image Decal = VinylContainer.GetDecal(DecalName);
                     if (Decal == null)
                     {
                         complete = false;
@@ -481,21 +481,21 @@ namespace MibeLix
         }
 
         /// <summary>Rotates around the middle of the copy, mirrored copies invert their vertical direction.</summary>
-        static void DrawCopy(Graphics g, Image source, ImageAttributes imageAttr, float x, float y, float w, float h, float ow, float oh, float angle, bool mirrored)
+        static void DrawCopy(Graphics g, Image source, ImageAttributes imageAttr, float x, float y, float ow, float oh, float w, float h, float angle, bool mirrored)
         {
-            // Callers pass the scaled size as w and h and the image size as ow and oh. Moving the
-            // origin to the copy's center lets RotateTransform turn the copy in place, with the
-            // destination centered on the origin.
-            g.TranslateTransform(x + w / 2f, y + h / 2f);
+            // ow and oh are the scaled size, w and h the image size, as DrawLayer names them.
+            // Moving the origin to the copy's center lets RotateTransform turn the copy in place,
+            // with the destination centered on the origin.
+            g.TranslateTransform(x + ow / 2f, y + oh / 2f);
             g.RotateTransform(angle);
             // Flipping the vertical axis draws the image upside down into the same area; a
             // negative destination height would do the same in GDI+, but libgdiplus draws nothing.
             if (mirrored)
                 g.ScaleTransform(1f, -1f);
-            Rectangle dest = new Rectangle((int)(-w / 2f), (int)(-h / 2f), (int)w, (int)h);
-            // The source rectangle is the whole image, ow x oh in its own pixels, and imageAttr
+            Rectangle dest = new Rectangle((int)(-ow / 2f), (int)(-oh / 2f), (int)ow, (int)oh);
+            // The source rectangle is the whole image, w x h in its own pixels, and imageAttr
             // applies tint and opacity.
-            g.DrawImage(source, dest, 0, 0, ow, oh, GraphicsUnit.Pixel, imageAttr);
+            g.DrawImage(source, dest, 0, 0, w, h, GraphicsUnit.Pixel, imageAttr);
             // Resetting leaves the Graphics untransformed for the next copy or layer.
             g.ResetTransform();
         }

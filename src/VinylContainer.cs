@@ -52,7 +52,7 @@ namespace MibeLix
                 // changed in SourceChanged.
                 vinylsStamp = FileStamp.Of(vinylsFile);
                 decalsStamp = FileStamp.Of(decalsFile);
-                string myVinylsFile = BPath.GetTemp("") + "vinyls.pack"; // private copies go into %tmp%, server resources are never modified
+                string myVinylsFile = BPath.GetTemp("") + "vinyls.pack"; // private copies go into the data root, server resources are never modified
                 string myDecalsFile = BPath.GetTemp("") + "decals.pack";
                 FileEx.Copy(vinylsFile, myVinylsFile, 10000);
                 FileEx.Copy(decalsFile, myDecalsFile, 10000);
